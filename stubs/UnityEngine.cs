@@ -52,17 +52,16 @@ namespace UnityEngine
 
     public static class Engine
     {
-        private static readonly List<MonoBehaviour> live = new();
+        private static readonly List<(MonoBehaviour component, MethodInfo update)> live = new();
 
-        internal static void Add(MonoBehaviour component) => live.Add(component);
+        internal static void Add(MonoBehaviour component) =>
+            live.Add((component, component.GetType().GetMethod("Update", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)));
 
         // One frame: unscaled time moves on, then every live component's Update runs.
         public static void Frame(float seconds)
         {
             Time.unscaledTime += seconds;
-            foreach (var component in live)
-                component.GetType().GetMethod("Update", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
-                    ?.Invoke(component, null);
+            foreach (var (component, update) in live) update?.Invoke(component, null);
         }
     }
 }
