@@ -202,7 +202,7 @@ internal static class Stalls
         for (int i = 0; i < dir.Count; i++)
         {
             var c = dir[i];
-            if (c == null || c.isDead || c.isEnforcer) continue;
+            if (c == null || c.isDead || c.removedFromWorld || c.isEnforcer) continue;
             if (c.job != null && c.job.employer != null) continue;
             (c.home != null ? withHome : homeless).Add(c);
         }

@@ -145,6 +145,7 @@ public class GameStartTests
         Game.NewCity();
         (Plugin.StaffStalls.Value, Plugin.AllowHomeless.Value) = (staffStalls, allowHomeless);
         var stalls = new[] { Game.Stall(3), Game.Stall(1), Game.Stall(2) };
+        Game.Person(0).removedFromWorld = true;
         Game.Person(1, home: false);
         Game.Person(3);
         Game.Person(2);
