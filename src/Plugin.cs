@@ -167,8 +167,8 @@ namespace SoDBackToWork
                                 $"'{human.ai?.currentGoal?.preset?.name ?? "none"}'");
 
                         // Goal transitions, whole-company watches only.
-                        var goal0 = human.ai?.currentGoal;
-                        string gname = goal0?.preset?.name ?? "none";
+                        var goal = human.ai?.currentGoal;
+                        string gname = goal?.preset?.name ?? "none";
                         if (whole && (!lastGoal.TryGetValue(j.GetHashCode(), out var prev) || prev != gname))
                         {
                             lastGoal[j.GetHashCode()] = gname;
@@ -205,19 +205,19 @@ namespace SoDBackToWork
                             nextDealerLog = Time.unscaledTime + 60f;
                             try
                             {
-                                var arrv = new List<string>();
-                                for (int ai = 0; human.ai != null && ai < human.ai.goals.Count; ai++)
-                                    arrv.Add(human.ai.goals[ai]?.preset?.name ?? "?");
+                                var goalNames = new List<string>();
+                                for (int g = 0; human.ai != null && g < human.ai.goals.Count; g++)
+                                    goalNames.Add(human.ai.goals[g]?.preset?.name ?? "?");
                                 Plugin.L.LogDebug($"[JOBS] dealer check {human.GetCitizenName()}: " +
                                     $"at '{human.currentGameLocation?.name}', job at '{dir[c].address?.name}', " +
                                     $"work spot {human.workPosition != null}, ai {human.ai != null}, " +
-                                    $"goals [{string.Join(", ", arrv)}]");
+                                    $"goals [{string.Join(", ", goalNames)}]");
                             }
                             catch (Exception ex) { Plugin.L.LogInfo("[JOBS] dealer check failed: " + ex.Message); }
                         }
-                        // goal0 was read before EnsureWorkGoal, so this drops the goal they were
+                        // goal was read before EnsureWorkGoal, so this drops the goal they were
                         // leaving for, not a newly added one.
-                        goal0?.OnDeactivate(1f);
+                        goal?.OnDeactivate(1f);
                     }
                 }
             }
@@ -256,25 +256,25 @@ namespace SoDBackToWork
                 foreach (var j in shifts) Mark(cov, j.startTimeDecimalHour, j.endTimeDecialHour, Days(j));
                 // The template is the first seat of the largest preset group. On a tie, the group
                 // seen first in the roster wins, because the sort is stable.
-                var s = shifts.GroupBy(j => j.preset.name).OrderByDescending(g => g.Count()).First().First();
-                float sh0 = s.startTimeDecimalHour, sh1 = s.endTimeDecialHour;
+                var template = shifts.GroupBy(j => j.preset.name).OrderByDescending(g => g.Count()).First().First();
+                float start = template.startTimeDecimalHour, end = template.endTimeDecialHour;
                 var before = new List<SessionData.WeekDay>();
                 var after = new List<SessionData.WeekDay>();
                 for (int d = 0; d < 7; d++)
                 {
                     // The template's own days are covered by its own marks, so this picks only
                     // days on which at least half of its slot is unstaffed.
-                    if (Gap(cov, d, sh0, sh1)) before.Add((SessionData.WeekDay)d);
+                    if (Gap(cov, d, start, end)) before.Add((SessionData.WeekDay)d);
                     // Swapping start and end gives the rest of the day, so 9-17 becomes 17-9. For
                     // a shift of 23.5 hours or more that remainder is under half an hour, so it is
                     // not tried.
-                    if (Math.Abs(sh1 - sh0) < 23.5f && Gap(cov, d, sh1, sh0)) after.Add((SessionData.WeekDay)d);
+                    if (Math.Abs(end - start) < 23.5f && Gap(cov, d, end, start)) after.Add((SessionData.WeekDay)d);
                 }
                 int rosterBefore = roster.Count;
-                if (before.Count > 0) { roster.Add(Copy(s, sh0, sh1, before)); added++; }
+                if (before.Count > 0) { roster.Add(Copy(template, start, end, before)); added++; }
                 // This copy runs from the template's end to its start, covering the hours the
                 // template leaves free.
-                if (after.Count > 0) { roster.Add(Copy(s, sh1, sh0, after)); added++; }
+                if (after.Count > 0) { roster.Add(Copy(template, end, start, after)); added++; }
                 // Logged only when a shift was added.
                 if (roster.Count != rosterBefore)
                     Plugin.L.LogInfo($"[OPEN] {co.name} ({cname}): {roster.Count} posts");
@@ -338,8 +338,8 @@ namespace SoDBackToWork
 
         private static void Mark(bool[,] c, float start, float end, List<SessionData.WeekDay> days)
         {
-            foreach (var d0 in days)
-                foreach (var (d, h) in Hours(start, end, (int)d0)) c[d, h] = true;
+            foreach (var day in days)
+                foreach (var (d, h) in Hours(start, end, (int)day)) c[d, h] = true;
         }
 
         // Half or more of the shift's hours on this day uncovered.
