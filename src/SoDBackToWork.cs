@@ -223,7 +223,6 @@ internal static class Stalls
 
     private static bool Staff(Interactable spot, Citizen who)
     {
-        Company c;
         try
         {
             // Active lets StallNamePatch absorb naming errors raised inside CreateSelfEmployed.
@@ -248,7 +247,7 @@ internal static class Stalls
         AddJobDialogs(who);
         // Read after the stall is created, so the log shows the employer the citizen now has, if
         // any.
-        c = who.job?.employer;
+        var c = who.job?.employer;
         Log($"{c?.name} on {spot.node?.gameLocation?.name}: {who.GetCitizenName()}{(who.home == null ? " (homeless)" : "")}, open {c?.retailOpenHours}");
         return true;
     }
@@ -351,7 +350,7 @@ internal static class Vacancies
     // Fill up to 'max' empty posts (in a stable order) for which 'only' is true (or any post when
     // 'only' is null). People with a reference to the murder are skipped, and the city keeps
     // KeepUnemployed people without a job. Returns how many posts were filled.
-    internal static int Fill(int max, System.Func<Occupation, bool> only, string why)
+    internal static int Fill(int max, Func<Occupation, bool> only, string why)
     {
         // The current murderer, the current victim and previous murderers are never hired. If this
         // lookup throws, hiring goes on without excluding them.
